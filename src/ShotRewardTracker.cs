@@ -115,6 +115,41 @@ internal static partial class ShotRewardTracker
         _activeFire = previous;
     }
 
+    // Opens the shot's scope on this thread and captures the weapon and its shooter. The scope is
+    // pushed before anything is read, so a failed read still hands EndFire a scope to close.
+    internal static FireScope BeginFire(ItemEquippable? weapon)
+    {
+        var scope = new FireScope(_activeFire) { ShotId = Interlocked.Increment(ref _nextShotId) };
+        _activeFire = scope;
+        _fireDepth++;
+        try
+        {
+            if (weapon == null) return scope;
+            scope.Weapon = weapon;
+            scope.WeaponPointer = weapon.Pointer;
+            scope.IsWeapon = weapon.TryCast<Gear.BulletWeapon>() != null;
+            scope.Slot = ToWeaponSlot(weapon.InventorySlot);
+            scope.ArchetypeId = weapon.ArchetypeID;
+            scope.ArchetypeName = weapon.ArchetypeName;
+            scope.PublicName = weapon.PublicName;
+            PlayerAgent? shooter = weapon.Owner;
+            if (shooter == null) return scope;
+            scope.Shooter = shooter;
+            scope.ShooterPointer = shooter.Pointer;
+            scope.IsLocalPlayer = shooter.Owner != null && shooter.Owner.IsLocal;
+            // Each archetype the local player fires is logged once, so a user can copy its ID into
+            // AllowedWeaponArchetypeIDs.
+            if (scope.IsLocalPlayer && ReportedWeaponIds.Add(scope.ArchetypeId))
+                Plugin.Instance?.Log.LogInfo(
+                    $"[RMBPLAYER] weapon seen: archetypeId={scope.ArchetypeId} (0x{scope.ArchetypeId:X});archetype={scope.ArchetypeName};name={scope.PublicName};slot={scope.Slot};allowed={RMBPLAYERPolicy.IsAllowedWeaponId(Plugin.AllowedWeaponArchetypeIDs?.Value, scope.ArchetypeId)}.");
+        }
+        catch (Exception e)
+        {
+            Note("fire capture skipped: " + e.GetType().Name);
+        }
+        return scope;
+    }
+
     internal static Exception? EndFire(FireScope? scope, Exception? error)
     {
         try
@@ -209,6 +244,31 @@ internal static partial class ShotRewardTracker
         catch (Exception e) { Note("limb base lookup skipped: " + e.GetType().Name); }
         // If the base lookup failed, EndDamage receives a null enemy.
         return EndDamage(enemy, scope, error);
+    }
+
+    // Decides the damage against the shot that was active when it began. The gate keeps it to one
+    // refund per shot, however many damage calls one bullet makes.
+    internal static Exception? EndDamage(Dam_EnemyDamageBase? enemy, DamageScope? scope, Exception? error)
+    {
+        try
+        {
+            FireScope? shot = scope?.Shot;
+            // Damage outside any shot refunds nothing.
+            if (shot == null || enemy == null) return error;
+            // The damage must come from the shot's own shooter, and the health must be the enemy's
+            // that was read before the damage.
+            bool localSource = scope!.LocalPlayerSource && shot.IsLocalPlayer && scope.ShooterPointer == shot.ShooterPointer &&
+                scope.EnemyPointer != nint.Zero && scope.EnemyPointer == enemy.Pointer;
+            RefundTrigger trigger = Plugin.CurrentTrigger;
+            bool qualifies = RMBPLAYERPolicy.ShouldRefund(Plugin.Enabled?.Value == true, trigger, localSource, scope.HealthBefore, enemy.Health,
+                scope.LimbObserved, scope.Weakspot, shot.IsWeapon, shot.Slot, RMBPLAYERPolicy.IsAllowedWeaponId(Plugin.AllowedWeaponArchetypeIDs?.Value, shot.ArchetypeId));
+            if (shot.RewardGate.TryClaim(qualifies)) ApplyRefund(shot, $"local {trigger}");
+        }
+        catch (Exception e)
+        {
+            Note("damage reward skipped: " + e.GetType().Name);
+        }
+        return error;
     }
     // Writes the shot's round back into the weapon. When the magazine write
     // succeeds the final clip is logged; otherwise the refund is HELD and
