@@ -89,7 +89,6 @@ public enum eLimbDamageType
 {
     Normal,
     Weakspot,
-    Armor,
 }
 
 public enum eGameStateName

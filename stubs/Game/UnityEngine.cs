@@ -24,23 +24,17 @@ public class Object : Il2CppObjectBase
     }
 }
 
-public class Component : Object
-{
-    public GameObject? gameObject { get; internal set; }
-}
+public class Component : Object { }
 
 public class MonoBehaviour : Component { }
 
 public sealed class GameObject : Object
 {
-    public GameObject(string name) => this.name = name;
-
-    public string name { get; }
+    public GameObject(string name) { }
 
     public T AddComponent<T>() where T : Component
     {
         var component = (T)Activator.CreateInstance(typeof(T), nonPublic: true)!;
-        component.gameObject = this;
         if (component is MonoBehaviour behaviour) EngineLoop.Live.Add(behaviour);
         return component;
     }
