@@ -81,7 +81,6 @@ public enum InventorySlot
     None,
     GearStandard,
     GearSpecial,
-    GearClass,
     GearMelee,
 }
 
@@ -93,10 +92,7 @@ public enum eLimbDamageType
 
 public enum eGameStateName
 {
-    NoLobby,
     Lobby,
-    Generating,
-    ReadyToStartLevel,
     InLevel,
     AfterLevel,
 }

@@ -7,7 +7,6 @@ namespace UnityEngine;
 
 public enum HideFlags
 {
-    None = 0,
     HideAndDontSave = 61,
 }
 
