@@ -641,6 +641,20 @@ namespace SelroTra.RMBPLAYER
                             ProjectileScopes.Remove(oldest.Key);
                         }
                     }
+                    // Cleanup removes links but not their queued pairs, so while the map stays
+                    // under the cap the stale pairs are compacted away once the queue is twice
+                    // the cap.
+                    if (EvictionOrder.Count > 2 * MaxTrackedProjectiles)
+                    {
+                        var queued = EvictionOrder.ToArray();
+                        EvictionOrder.Clear();
+                        foreach (var pair in queued)
+                        {
+                            ProjectileLink live;
+                            if (ProjectileScopes.TryGetValue(pair.Key, out live) && live.Sequence == pair.Value)
+                                EvictionOrder.Enqueue(pair);
+                        }
+                    }
                 }
             }
             catch (Exception error)

@@ -246,8 +246,9 @@ internal static class ConfigHotReload
         {
             int attempts = Interlocked.Increment(ref _reloadAttempts);
             // A failed read stays requested, so the next filesystem event retries the
-            // reload; after eight failures the request is dropped.
-            if (attempts >= 8) Volatile.Write(ref _reloadRequested, 0);
+            // reload; after eight failures the request is dropped and the count restarts for the
+            // next request.
+            if (attempts >= 8) { Volatile.Write(ref _reloadRequested, 0); Interlocked.Exchange(ref _reloadAttempts, 0); }
             log?.LogWarning($"[RMBPLAYER][DIAG] config reload attempt {attempts} failed: {exception.GetType().Name}; retrying on the next event.");
             return false;
         }
@@ -453,6 +454,15 @@ internal static class EwcShotBridge
                     // happens.
                     if (ProjectileScopes.TryGetValue(oldest.Key, out ProjectileLink candidate) && candidate.Sequence == oldest.Value)
                         ProjectileScopes.Remove(oldest.Key);
+                }
+                // Cleanup removes links but not their queued pairs, so while the map stays under
+                // the cap the stale pairs are compacted away once the queue is twice the cap.
+                if (EvictionOrder.Count > 2 * MaxTrackedProjectiles)
+                {
+                    KeyValuePair<nint, long>[] queued = EvictionOrder.ToArray();
+                    EvictionOrder.Clear();
+                    foreach (KeyValuePair<nint, long> pair in queued)
+                        if (ProjectileScopes.TryGetValue(pair.Key, out ProjectileLink live) && live.Sequence == pair.Value) EvictionOrder.Enqueue(pair);
                 }
             }
         }

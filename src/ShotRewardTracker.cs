@@ -381,8 +381,13 @@ internal static partial class ShotRewardTracker
             // adds 50,000,000 ticks.
             shot.WatchUntil = Stopwatch.GetTimestamp() + (long)(WatchMilliseconds * Stopwatch.Frequency / 1000d);
             // The applied shot stays in the table with RefundPending false and RefundApplied true,
-            // which routes it to WatchAppliedRefund on later ticks.
-            lock (PendingLock) PendingRefunds[shot.WeaponPointer] = shot; // keep for re-apply
+            // which routes it to WatchAppliedRefund on later ticks. A superseded shot written
+            // between fires leaves the entry to the later shot that holds the weapon now.
+            lock (PendingLock)
+            {
+                if (!PendingRefunds.TryGetValue(shot.WeaponPointer, out FireScope? current) || ReferenceEquals(current, shot))
+                    PendingRefunds[shot.WeaponPointer] = shot; // keep for re-apply
+            }
             Plugin.Instance?.Log.LogInfo(
                 $"[RMBPLAYER] held refund applied after the shot: shot={shot.ShotId};slot={shot.Slot};archetypeId={shot.ArchetypeId};clip={clipBefore}->{clip}/{clipSize};lag={ElapsedMilliseconds(shot)}.");
         }
