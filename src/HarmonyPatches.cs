@@ -115,7 +115,7 @@ internal static class WeaponFireScopePatch
 }
 
 [HarmonyPatch(typeof(Dam_EnemyDamageBase), nameof(Dam_EnemyDamageBase.ReceiveBulletDamage))]
-internal static class WeakspotKillRewardPatch
+internal static class BulletDamageRewardPatch
 {
     /// <summary>
     /// The scope built in the prefix is handed to the finalizer, which still runs when the damage
@@ -147,7 +147,7 @@ internal static class RMBPLAYERStatePatch
 }
 
 [HarmonyPatch(typeof(Dam_EnemyDamageLimb), nameof(Dam_EnemyDamageLimb.BulletDamage))]
-internal static class WeakspotLimbDamageRewardPatch
+internal static class LimbDamageRewardPatch
 {
     [HarmonyPrefix]
     private static void Prefix(Dam_EnemyDamageLimb __instance, Agent sourceAgent, out DamageScope __state) =>
@@ -360,9 +360,9 @@ internal static class EwcShotBridge
             return parameters.Length == 1 && parameters[0].ParameterType.Name == "IDamageable";
         });
 
-        int cleanupHooks = 0;
-        if (init != null && Patch(init, null, Method("ProjectileInitPostfix"), null)) cleanupHooks++;
-        if (hit != null && Patch(hit, Method("ProjectileHitPrefix"), null, Method("ProjectileHitFinalizer"))) cleanupHooks++;
+        int patchedHooks = 0;
+        if (init != null && Patch(init, null, Method("ProjectileInitPostfix"), null)) patchedHooks++;
+        if (hit != null && Patch(hit, Method("ProjectileHitPrefix"), null, Method("ProjectileHitFinalizer"))) patchedHooks++;
         if (baseType != null)
         {
             foreach (MethodInfo method in baseType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -370,11 +370,11 @@ internal static class EwcShotBridge
                 // Both OnDisable and OnDestroy drop the link, so a disabled projectile that is
                 // later initialized again starts from a fresh registration.
                 if ((method.Name == "OnDisable" || method.Name == "OnDestroy") && method.GetParameters().Length == 0 &&
-                    Patch(method, null, Method("ProjectileCleanupPostfix"), null)) cleanupHooks++;
+                    Patch(method, null, Method("ProjectileCleanupPostfix"), null)) patchedHooks++;
             }
         }
 
-        if (init != null && hit != null) _log?.LogInfo($"[RMBPLAYER][DIAG] EWC delayed-projectile bridge installed: Init={init.Name};hit={hit.Name};cleanupHooks={cleanupHooks - 2}.");
+        if (init != null && hit != null) _log?.LogInfo($"[RMBPLAYER][DIAG] EWC delayed-projectile bridge installed: Init={init.Name};hit={hit.Name};cleanupHooks={patchedHooks - 2}.");
         else Note($"EWC bridge signature not found: projectileInit={init != null};delayedHit={hit != null}.");
     }
 

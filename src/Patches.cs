@@ -363,7 +363,7 @@ namespace SelroTra.RMBPLAYER
 
 
     [HarmonyPatch(typeof(Dam_EnemyDamageBase), nameof(Dam_EnemyDamageBase.ReceiveBulletDamage))]
-    internal static class WeakspotKillRewardPatch
+    internal static class BulletDamageRewardPatch
     {
         [HarmonyPrefix]
         private static void Prefix(Dam_EnemyDamageBase __instance,
@@ -398,7 +398,7 @@ namespace SelroTra.RMBPLAYER
 
     [HarmonyPatch(typeof(Dam_EnemyDamageLimb), nameof(
         Dam_EnemyDamageLimb.BulletDamage))]
-    internal static class WeakspotLimbDamageRewardPatch
+    internal static class LimbDamageRewardPatch
     {
         [HarmonyPrefix]
         private static void Prefix(Dam_EnemyDamageLimb __instance,
@@ -516,14 +516,14 @@ namespace SelroTra.RMBPLAYER
                 var parameters = method.GetParameters();
                 return parameters.Length == 1 && parameters[0].ParameterType.Name == "IDamageable";
             });
-            int lifetimeHooks = 0;
+            int patchedHooks = 0;
             if (init != null && Patch(init, null, Method(
-                nameof(ProjectileInitPostfix)), null)) lifetimeHooks++;
+                nameof(ProjectileInitPostfix)), null)) patchedHooks++;
             if (delayedHit != null && Patch(delayedHit,
                 Method(nameof(ProjectileHitPrefix)), null,
                 Method(nameof(ProjectileHitFinalizer))))
             {
-                lifetimeHooks++;
+                patchedHooks++;
             }
             if (baseType != null)
             {
@@ -535,7 +535,7 @@ namespace SelroTra.RMBPLAYER
                         && method.GetParameters().Length == 0
                         && Patch(method, null, Method(nameof(ProjectileCleanupPostfix)), null))
                     {
-                        lifetimeHooks++;
+                        patchedHooks++;
                     }
                 }
             }
@@ -544,7 +544,7 @@ namespace SelroTra.RMBPLAYER
             {
                 _log?.LogInfo("[RMBPLAYER][DIAG] EWC delayed-projectile bridge installed: Init=" +
                     init.Name + ";hit=" + delayedHit.Name + ";cleanupHooks=" +
-                    (lifetimeHooks - 2) + ".");
+                    (patchedHooks - 2) + ".");
             }
             else Note($"EWC bridge signature not found: projectileInit={init != null};delayedHit=" +
                 $"{delayedHit != null}.");
