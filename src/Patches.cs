@@ -615,7 +615,6 @@ namespace SelroTra.RMBPLAYER
                     // The queue does not grow, so repeated Init calls add no entries.
                     if (ProjectileScopes.TryGetValue(pointer, out existing))
                     {
-                        // Idempotent: never grow retained cold-path state.
                         existing.Shot = shot;
                         return;
                     }

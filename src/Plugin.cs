@@ -43,7 +43,7 @@ public sealed class Plugin : BasePlugin
         EwcShotBridge.Install(harmony, Log);
         ConfigHotReload.Install(Config, Log);
 
-        // Owned, disposable ticker for held-trigger refunds.
+        // Per-frame ticker for held refunds.
         var tickInstalled = RefundTickBehaviour.TryInstall(out string tickStatus);
         // A failed ticker install does not stop loading; it only changes this log line.
         Log.LogInfo($"[RMBPLAYER] per-frame refund tick: {tickStatus}{(tickInstalled ? string.Empty : " (held refunds fall back to shot boundaries)")}.");

@@ -5,9 +5,8 @@ using UnityEngine;
 namespace SelroTra.RMBPLAYER;
 
 /// <summary>
-/// Owned, disposable per-frame ticker. Exists so held-trigger refunds can be evaluated in
-/// real time instead of only at shot boundaries. Caps itself at one live instance;
-/// never patches the fire_weapon owner or any vanilla weapon method.
+/// Per-frame ticker. Exists so held refunds can be evaluated in real time instead of only at
+/// shot boundaries. Caps itself at one live instance; never patches any weapon method.
 /// </summary>
 internal sealed class RefundTickBehaviour : MonoBehaviour
 {

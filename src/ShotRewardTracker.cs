@@ -271,7 +271,7 @@ internal static partial class ShotRewardTracker
         return error;
     }
     // Writes the shot's round back into the weapon. When the magazine write
-    // succeeds the final clip is logged; otherwise the refund is HELD and
+    // succeeds the final clip is logged; otherwise the refund is held and
     // applied once the magazine has room again.
     private static void ApplyRefund(FireScope shot, string cause)
     {
