@@ -82,8 +82,8 @@ internal static class WeaponFireScopePatch
 
         try
         {
-            MethodInfo prefix = typeof(WeaponFireScopePatch).GetMethod("Prefix", BindingFlags.Static | BindingFlags.NonPublic);
-            MethodInfo finalizer = typeof(WeaponFireScopePatch).GetMethod("Finalizer", BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo prefix = typeof(WeaponFireScopePatch).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo finalizer = typeof(WeaponFireScopePatch).GetMethod(nameof(Finalizer), BindingFlags.Static | BindingFlags.NonPublic);
             // The finalizer runs even when Fire throws, so every begun scope is ended.
             _harmony.Patch(fire, new HarmonyMethod(prefix), null, null, new HarmonyMethod(finalizer));
             Plugin.Instance?.Log.LogInfo($"[RMBPLAYER][DIAG] Fire scope patched: {type.FullName}.Fire(bool).");
@@ -361,8 +361,8 @@ internal static class EwcShotBridge
         });
 
         int patchedHooks = 0;
-        if (init != null && Patch(init, null, Method("ProjectileInitPostfix"), null)) patchedHooks++;
-        if (hit != null && Patch(hit, Method("ProjectileHitPrefix"), null, Method("ProjectileHitFinalizer"))) patchedHooks++;
+        if (init != null && Patch(init, null, Method(nameof(ProjectileInitPostfix)), null)) patchedHooks++;
+        if (hit != null && Patch(hit, Method(nameof(ProjectileHitPrefix)), null, Method(nameof(ProjectileHitFinalizer)))) patchedHooks++;
         if (baseType != null)
         {
             foreach (MethodInfo method in baseType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -370,7 +370,7 @@ internal static class EwcShotBridge
                 // Both OnDisable and OnDestroy drop the link, so a disabled projectile that is
                 // later initialized again starts from a fresh registration.
                 if ((method.Name == "OnDisable" || method.Name == "OnDestroy") && method.GetParameters().Length == 0 &&
-                    Patch(method, null, Method("ProjectileCleanupPostfix"), null)) patchedHooks++;
+                    Patch(method, null, Method(nameof(ProjectileCleanupPostfix)), null)) patchedHooks++;
             }
         }
 

@@ -68,7 +68,7 @@ internal static class RMBPLAYERPolicy
         if (string.IsNullOrWhiteSpace(raw))
             return false;
         // "Weakspot_Kill" and "weak-spot hit" normalise to the same cases.
-        switch ((raw ?? string.Empty).Trim().ToLowerInvariant().Replace(" ", string.Empty).Replace("-", string.Empty).Replace("_", string.Empty))
+        switch (raw.Trim().ToLowerInvariant().Replace(" ", string.Empty).Replace("-", string.Empty).Replace("_", string.Empty))
         {
             case "kill":
                 trigger = RefundTrigger.Kill;

@@ -175,8 +175,7 @@ internal static partial class ShotRewardTracker
         var scope = new DamageScope { Shot = _activeFire };
         try
         {
-            Agent? source = null;
-            data.source.TryGet(out source);
+            data.source.TryGet(out Agent? source);
             var shooter = source != null ? source.TryCast<PlayerAgent>() : null;
             if (shooter == null || shooter.Owner == null || !shooter.Owner.IsLocal) return scope;
             scope.LocalPlayerSource = true;
@@ -554,13 +553,9 @@ internal static partial class ShotRewardTracker
         weapon.SetCurrentClip(next);
         // Read the clip back, because the write may land lower than requested. A lower read-back
         // is reported as Clamped, not Applied.
-        int written = weapon.GetCurrentClip();
-        if (written < next)
-        {
-            clip = written;
+        clip = weapon.GetCurrentClip();
+        if (clip < next)
             return RefundWrite.Clamped;
-        }
-        clip = written;
         return RefundWrite.Applied;
     }
 
